@@ -29,6 +29,8 @@ namespace SwitchToolkit
             Routing.RegisterRoute(nameof(HomebrewManagerPage), typeof(HomebrewManagerPage));
             Routing.RegisterRoute(nameof(SetSelectPage), typeof(SetSelectPage));
             Routing.RegisterRoute(nameof(SettingsPage), typeof(SettingsPage));
+            Routing.RegisterRoute(nameof(FileManagerPage), typeof(FileManagerPage));
+            Routing.RegisterRoute(nameof(LibHacPage), typeof(LibHacPage));
         }
     }
 }

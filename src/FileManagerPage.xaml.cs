@@ -1,5 +1,4 @@
 using Android.Content;
-using Android.Database;
 using Android.OS;
 using Android.Provider;
 using Microsoft.Maui.Controls;
@@ -236,7 +235,7 @@ public partial class FileManagerPage : ContentPage
             else if (action.Contains("Decompress NSZ"))
                 await DecompressNsz(filePath);
             else if (action.Contains("LibHac"))
-                await Shell.Current.GoToAsync($"libhac?file={Uri.EscapeDataString(filePath)}");
+                await Shell.Current.GoToAsync($"{nameof(LibHacPage)}?file={Uri.EscapeDataString(filePath)}");
             else if (action.Contains("Rename from Metadata"))
                 await RenameFromMetadata(filePath);
             else if (action.Contains("Copy Path"))

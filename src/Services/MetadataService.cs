@@ -1,12 +1,10 @@
 using SwitchToolkit.Models;
 using LibHac;
 using LibHac.Common;
-using LibHac.Common.FixedArrays;
 using LibHac.Common.Keys;
 using LibHac.Fs;
 using LibHac.Fs.Fsa;
 using LibHac.FsSystem;
-using LibHac.Spl;
 using LibHac.Tools.FsSystem;
 using LibHac.Tools.FsSystem.NcaUtils;
 using Microsoft.Maui.Controls;

@@ -244,7 +244,7 @@ namespace SwitchToolkit.Services
         /// <summary>
         /// Build NSP (PFS0) file from extracted files
         /// </summary>
-        private void BuildNspFromFiles(Dictionary<string, string> files, string outputPath)
+        internal void BuildNspFromFiles(Dictionary<string, string> files, string outputPath)
         {
             using (var outputStream = File.Create(outputPath))
             {
