@@ -2,15 +2,19 @@ using LibHac;
 using LibHac.Common;
 using LibHac.Common.Keys;
 using LibHac.Fs;
+using LibHac.Fs.Fsa;
+using LibHac.FsSystem;
+using LibHac.Tools.Fs;
 using LibHac.Tools.FsSystem;
 using LibHac.Tools.FsSystem.NcaUtils;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
+using SwitchToolkit.Services;
 
 namespace SwitchToolkit;
 
 [QueryProperty(nameof(FilePathParameter), "file")]
-public partial class LibHacPage : ContentPage
+public partial class LibHacPage : ContentPage, NcaAnalysisService.ILogger, NcaExtractionService.ILogger, NcaExtractionService.IProgressReporter
 {
     /// <summary>
     /// Stays null until a file is loaded; every operation handler returns early while it is null or
@@ -66,6 +70,54 @@ public partial class LibHacPage : ContentPage
             LogOutput($"❌ Error loading file: {ex.Message}");
         }
     }
+
+    public void Log(string message) => LogOutput(message);
+
+    public void UpdateProgress(string message) => Android.Util.Log.Debug("LibHacPage", message);
+
+    /// <summary>
+    /// The NSP's partition, or an XCI's secure partition; null for an NCA.
+    /// </summary>
+    private PartitionFileSystem? OpenPartition(IStorage storage)
+    {
+        var extension = Path.GetExtension(_loadedFilePath)!.ToLower();
+        if (extension == ".xci")
+            return new Xci(App.GlobalKeySet, storage).OpenPartition(XciPartitionType.Secure);
+        if (extension != ".nsp")
+            return null;
+        var pfs = new PartitionFileSystem();
+        pfs.Initialize(storage).ThrowIfFailure();
+        return pfs;
+    }
+
+    /// <summary>
+    /// The loaded NCA, or the Program NCA of the loaded NSP or XCI.
+    /// </summary>
+    private Nca OpenNca(IStorage storage)
+    {
+        var partition = OpenPartition(storage);
+        if (partition == null)
+            return new Nca(App.GlobalKeySet, storage);
+
+        foreach (var entry in partition.EnumerateEntries("/", "*.nca"))
+        {
+            var ncaFile = new UniqueRef<IFile>();
+            partition.OpenFile(ref ncaFile.Ref, entry.FullPath.ToU8Span(), OpenMode.Read).ThrowIfFailure();
+            var nca = new Nca(App.GlobalKeySet, ncaFile.Release().AsStorage());
+            if (nca.Header.ContentType == NcaContentType.Program)
+                return nca;
+        }
+        throw new InvalidDataException("No Program NCA found");
+    }
+
+    /// <summary>
+    /// A folder beside the loaded file, named after it and the section: "game.nsp" gives "game_romfs".
+    /// </summary>
+    private string OutputFolder(string section) =>
+        Path.Combine(Path.GetDirectoryName(_loadedFilePath)!, $"{Path.GetFileNameWithoutExtension(_loadedFilePath)}_{section}");
+
+    private void LogResult(SwitchToolkit.Models.OperationResult result) =>
+        LogOutput(result.Success ? $"✅ {result.Message}" : $"❌ {result.Message}");
 
     private void LogOutput(string message)
     {
@@ -145,8 +197,9 @@ public partial class LibHacPage : ContentPage
             // operation.
             OutputLog.Text = "";
             LogOutput("🔄 Extracting RomFS from loaded file...");
-            LogOutput("Not yet implemented - will be added soon");
-            await DisplayAlert("Info", "RomFS extraction will be available soon", "OK");
+            using var storage = new LocalStorage(_loadedFilePath, FileAccess.Read);
+            var service = new NcaExtractionService(this, this);
+            LogResult(await service.ExtractRomFsAsync(OpenNca(storage), OutputFolder("romfs")));
         }
         catch (Exception ex)
         {
@@ -164,8 +217,9 @@ public partial class LibHacPage : ContentPage
         {
             OutputLog.Text = "";
             LogOutput("🔄 Extracting ExeFS from loaded file...");
-            LogOutput("Not yet implemented - will be added soon");
-            await DisplayAlert("Info", "ExeFS extraction will be available soon", "OK");
+            using var storage = new LocalStorage(_loadedFilePath, FileAccess.Read);
+            var service = new NcaExtractionService(this, this);
+            LogResult(await service.ExtractExeFsAsync(OpenNca(storage), OutputFolder("exefs")));
         }
         catch (Exception ex)
         {
@@ -183,7 +237,16 @@ public partial class LibHacPage : ContentPage
         {
             OutputLog.Text = "";
             LogOutput("🔄 Listing NCAs in loaded file...");
-            LogOutput("Not yet implemented - will be added soon");
+            using var storage = new LocalStorage(_loadedFilePath, FileAccess.Read);
+            var partition = OpenPartition(storage);
+            if (partition == null)
+            {
+                LogOutput("❌ Not an NSP or XCI file");
+                return;
+            }
+            var result = await new NcaAnalysisService(this).ListNcaFilesAsync(partition);
+            foreach (var nca in result.Data ?? new List<string>())
+                LogOutput($"  {nca}");
         }
         catch (Exception ex)
         {
@@ -201,7 +264,8 @@ public partial class LibHacPage : ContentPage
         {
             OutputLog.Text = "";
             LogOutput("🔄 Reading NCA header from loaded file...");
-            LogOutput("Not yet implemented - will be added soon");
+            using var storage = new LocalStorage(_loadedFilePath, FileAccess.Read);
+            await new NcaAnalysisService(this).GetNcaHeaderInfoAsync(OpenNca(storage));
         }
         catch (Exception ex)
         {

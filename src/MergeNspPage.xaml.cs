@@ -296,14 +296,7 @@ namespace SwitchToolkit
             {
                 try
                 {
-                    if (_dlcPaths.Count > 0)
-                    {
-                        // Any added DLC paths are listed in the log but never passed to the
-                        // service; only base and update reach the output.
-                        LogOutput("⚠ Note: DLC merging not yet supported in service - will only merge base + update");
-                    }
-
-                    nspMergeService.MergeNspFiles(_baseFilePath, _updateFilePath, outputPath);
+                    nspMergeService.MergeNspFiles(_baseFilePath, _updateFilePath, outputPath, _dlcPaths);
                     return OperationResult.Ok("Merge completed successfully", outputPath);
                 }
                 catch (Exception mergeEx)

@@ -89,16 +89,6 @@ public class MetadataService
                             // Create NCA from the file
                             var nca = new LibHac.Tools.FsSystem.NcaUtils.Nca(_keySet, ncaFile.Release().AsStorage());
 
-                            // Check if this is a control NCA (contains NACP)
-                            if (nca.Header.ContentType == NcaContentType.Control)
-                            {
-                                Android.Util.Log.Info("MetadataService", $"Found control NCA: {entry.Name}");
-                                ExtractControlData(nca, gameItem);
-                                // The scan stops at the first control NCA. TitleId is only taken
-                                // from NCAs enumerated before it.
-                                break; // Found control NCA, stop looking
-                            }
-
                             // Try to extract Title ID from first NCA's header
                             if (string.IsNullOrEmpty(gameItem.TitleId))
                             {
@@ -106,6 +96,16 @@ public class MetadataService
                                 // becomes "0000000000001234".
                                 gameItem.TitleId = nca.Header.TitleId.ToString("X16");
                                 Android.Util.Log.Info("MetadataService", $"Extracted Title ID: {gameItem.TitleId}");
+                            }
+
+                            // Check if this is a control NCA (contains NACP)
+                            if (nca.Header.ContentType == NcaContentType.Control)
+                            {
+                                Android.Util.Log.Info("MetadataService", $"Found control NCA: {entry.Name}");
+                                ExtractControlData(nca, gameItem);
+                                // The scan stops at the first control NCA. TitleId is taken before
+                                // this check, so it is set even when the control NCA comes first.
+                                break; // Found control NCA, stop looking
                             }
                         }
                         catch (Exception ex)

@@ -10,7 +10,7 @@ using Microsoft.Maui.Storage;
 namespace SwitchToolkit.Services
 {
     /// <summary>
-    /// Service for merging base game + update NSP files with update override
+    /// Service for merging base game + update (+ DLC) NSP files with update and DLC override
     /// </summary>
     public class NspMergeService
     {
@@ -32,14 +32,16 @@ namespace SwitchToolkit.Services
         }
 
         /// <summary>
-        /// Merge base game NSP with update NSP - update files override base game
+        /// Merge base game NSP with update NSP and DLC NSPs - update files override base game, and
+        /// DLC files, added after them, override both
         /// </summary>
-        public void MergeNspFiles(string baseNspPath, string updateNspPath, string outputPath)
+        public void MergeNspFiles(string baseNspPath, string updateNspPath, string outputPath, IReadOnlyList<string> dlcNspPaths)
         {
             // These are declared outside the try so the finally block can remove whatever was
             // created even if extraction throws partway through.
             string? baseTempDir = null;
             string? updateTempDir = null;
+            var dlcTempDirs = new List<string>();
 
             try
             {
@@ -61,6 +63,14 @@ namespace SwitchToolkit.Services
                 Log($"[STEP 2] Extracting update NSP...");
                 ExtractNspToDirectory(updateNspPath, updateTempDir);
 
+                for (int i = 0; i < dlcNspPaths.Count; i++)
+                {
+                    Log($"[STEP 2.{i + 1}] Extracting DLC NSP: {dlcNspPaths[i]}");
+                    dlcTempDirs.Add(Path.Combine(Path.GetTempPath(), $"nsp_merge_dlc_{Guid.NewGuid():N}"));
+                    Directory.CreateDirectory(dlcTempDirs[i]);
+                    ExtractNspToDirectory(dlcNspPaths[i], dlcTempDirs[i]);
+                }
+
                 Log($"[STEP 3] Merging files...");
                 
                 // Get list of all files from both directories
@@ -78,10 +88,10 @@ namespace SwitchToolkit.Services
                 }
                 Log($"  → Base files: {baseFileCount}");
                 
-                // Add/override with update files
+                // Add/override with update files, then with each DLC's files
                 int updateFileCount = 0;
                 int overwrittenCount = 0;
-                foreach (var file in Directory.GetFiles(updateTempDir))
+                foreach (var file in Directory.GetFiles(updateTempDir).Concat(dlcTempDirs.SelectMany(Directory.GetFiles)))
                 {
                     var filename = Path.GetFileName(file);
                     // The check happens before the assignment, so the log and count tell apart a
@@ -96,7 +106,7 @@ namespace SwitchToolkit.Services
                         overwrittenCount++;
                     }
                 }
-                Log($"  → Update files: {updateFileCount}");
+                Log($"  → Update and DLC files: {updateFileCount}");
                 Log($"  → Overwritten files: {overwrittenCount}");
                 Log($"  → Total merged files: {allFiles.Count}");
 
@@ -122,6 +132,11 @@ namespace SwitchToolkit.Services
                     {
                         Directory.Delete(updateTempDir, recursive: true);
                         Log($"[CLEANUP] Update temp directory removed");
+                    }
+                    foreach (var dlcTempDir in dlcTempDirs.Where(Directory.Exists))
+                    {
+                        Directory.Delete(dlcTempDir, recursive: true);
+                        Log($"[CLEANUP] DLC temp directory removed");
                     }
                 }
                 catch (Exception ex)
