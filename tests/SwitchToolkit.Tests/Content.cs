@@ -7,7 +7,7 @@ using ZstdSharp;
 
 namespace SwitchToolkit.Tests;
 
-public record Nca(byte[] Encrypted, byte[] Plain, List<(long Offset, long Size, byte[] Key, ulong Upper)> Sections);
+public record GameNca(byte[] Encrypted, byte[] Plain, List<(long Offset, long Size, byte[] Key, ulong Upper)> Sections);
 
 public class Content
 {
@@ -27,13 +27,13 @@ public class Content
     }
 
     /// <summary>A Program NCA: ExeFS (PFS0, SHA-256 hashed) in section 0, RomFS (IVFC) in section 1.</summary>
-    public Nca Program(ulong titleId, (string, byte[])[] exefs, (string, byte[])[] romfs) =>
+    public GameNca Program(ulong titleId, (string, byte[])[] exefs, (string, byte[])[] romfs) =>
         Build(0, titleId, (1, Pfs0(exefs)), (0, RomFs(romfs)));
 
-    public Nca Control(ulong titleId, string name, string developer, string version, byte[] icon) =>
+    public GameNca Control(ulong titleId, string name, string developer, string version, byte[] icon) =>
         Build(2, titleId, (0, RomFs(("control.nacp", Nacp(name, developer, version)), ("icon_AmericanEnglish.dat", icon))));
 
-    Nca Build(byte contentType, ulong titleId, params (byte FsType, byte[] Data)[] sections)
+    GameNca Build(byte contentType, ulong titleId, params (byte FsType, byte[] Data)[] sections)
     {
         var header = new byte[0xC00];
         var body = new MemoryStream();
@@ -72,7 +72,7 @@ public class Content
         EncryptXts(header).CopyTo(encrypted, 0);
         foreach (var (start, size, key, upper) in list)
             Ctr(key, upper, encrypted.AsSpan((int)start, (int)size), start);
-        return new Nca(encrypted, plain, list);
+        return new GameNca(encrypted, plain, list);
     }
 
     static int Pad(long length, int alignment) => (int)((alignment - length % alignment) % alignment);
@@ -264,7 +264,7 @@ public class Content
     }
 
     /// <summary>An NCZ of the NCA: solid (one zstd stream) or in blocks of 0x1000.</summary>
-    public static byte[] Ncz(Nca nca, bool blocks)
+    public static byte[] Ncz(GameNca nca, bool blocks)
     {
         var output = new MemoryStream();
         output.Write(nca.Encrypted, 0, 0x4000);

@@ -16,9 +16,9 @@ public static class TestApp
 
     /// <summary>The keys of this content are the ones tests load into the app.</summary>
     public static readonly Content Keys = new();
-    public static readonly Nca Program = Keys.Program(TitleId, new[] { ("main", Main), ("main.npdm", Random(300)) },
+    public static readonly GameNca Program = Keys.Program(TitleId, new[] { ("main", Main), ("main.npdm", Random(300)) },
         new[] { ("data/level1.bin", Level1), ("readme.txt", Random(100)) });
-    public static readonly Nca Control = Keys.Control(TitleId, "My Game: Deluxe", "Some Studio", "1.2.3", Random(700));
+    public static readonly GameNca Control = Keys.Control(TitleId, "My Game: Deluxe", "Some Studio", "1.2.3", Random(700));
 
     static TestApp()
     {
@@ -48,7 +48,7 @@ public static class TestApp
         return path;
     }
 
-    public static byte[] Nsp(params Nca[] ncas) => Content.Pfs0(ncas.Select((n, i) => ($"{i}{(n == Control ? "c" : "p")}.nca", n.Encrypted)).ToArray());
+    public static byte[] Nsp(params GameNca[] ncas) => Content.Pfs0(ncas.Select((n, i) => ($"{i}{(n == Control ? "c" : "p")}.nca", n.Encrypted)).ToArray());
 
     public static void LoadKeys()
     {
