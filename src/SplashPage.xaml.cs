@@ -1,5 +1,3 @@
-using SwitchToolkit.Services;
-
 namespace SwitchToolkit;
 
 /// <summary>
@@ -22,13 +20,13 @@ public partial class SplashPage : ContentPage
 
     /// <summary>
     /// Asks the store for the registration purchase. The registration itself is not recorded
-    /// here, so an unpaid answer leaves the app unregistered.
+    /// here, so the app stays unregistered.
     /// </summary>
     private async void OnRegisterClicked(object sender, EventArgs e)
     {
         var paid = await Billing.PurchaseClient.PurchaseAsync(RegistrationProductId);
-        MessageLabel.Text = paid && NagService.IsRegistered()
-            ? "✅ Registered. Thank you!"
+        MessageLabel.Text = paid
+            ? "✅ Purchase completed."
             : "❌ Purchase not completed. The app is still not registered.";
     }
 }
