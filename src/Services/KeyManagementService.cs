@@ -87,8 +87,8 @@ public class KeyManagementService
             
             await Task.Run(() =>
             {
-                // Title keys go into _titleKeySet, so the set returned by KeySet does not contain
-                // them.
+                // Title keys go into _keySet, which every service decrypts with, and into _titleKeySet.
+                ExternalKeyReader.ReadKeyFile(_keySet, null, null, filePath, null);
                 ExternalKeyReader.ReadKeyFile(_titleKeySet, null, null, filePath, null);
             });
 

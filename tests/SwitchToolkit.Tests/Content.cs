@@ -13,9 +13,19 @@ public class Content
 {
     public readonly byte[] HeaderKey = RandomNumberGenerator.GetBytes(32);
     public readonly byte[] KeyAreaKey = RandomNumberGenerator.GetBytes(16);
+    public readonly byte[] TitleKek = RandomNumberGenerator.GetBytes(16);
 
     public void WriteProdKeys(string path) => File.WriteAllText(path,
-        $"header_key = {Convert.ToHexString(HeaderKey)}\nkey_area_key_application_00 = {Convert.ToHexString(KeyAreaKey)}\n");
+        $"header_key = {Convert.ToHexString(HeaderKey)}\nkey_area_key_application_00 = {Convert.ToHexString(KeyAreaKey)}\n" +
+        $"titlekek_00 = {Convert.ToHexString(TitleKek)}\n");
+
+    /// <summary>The title.keys line for an NCA built with this rights ID: its key encrypted with titlekek_00.</summary>
+    public string TitleKeyLine(byte[] rightsId, GameNca nca)
+    {
+        using var aes = Aes.Create();
+        aes.Key = TitleKek;
+        return $"{Convert.ToHexString(rightsId)} = {Convert.ToHexString(aes.EncryptEcb(nca.Sections[0].Key, PaddingMode.None))}\n";
+    }
 
     public static byte[] Nacp(string name, string developer, string version)
     {
@@ -27,13 +37,13 @@ public class Content
     }
 
     /// <summary>A Program NCA: ExeFS (PFS0, SHA-256 hashed) in section 0, RomFS (IVFC) in section 1.</summary>
-    public GameNca Program(ulong titleId, (string, byte[])[] exefs, (string, byte[])[] romfs) =>
-        Build(0, titleId, (1, Pfs0(exefs)), (0, RomFs(romfs)));
+    public GameNca Program(ulong titleId, (string, byte[])[] exefs, (string, byte[])[] romfs, byte[]? rightsId = null) =>
+        Build(0, titleId, rightsId, (1, Pfs0(exefs)), (0, RomFs(romfs)));
 
     public GameNca Control(ulong titleId, string name, string developer, string version, byte[] icon) =>
-        Build(2, titleId, (0, RomFs(("control.nacp", Nacp(name, developer, version)), ("icon_AmericanEnglish.dat", icon))));
+        Build(2, titleId, null, (0, RomFs(("control.nacp", Nacp(name, developer, version)), ("icon_AmericanEnglish.dat", icon))));
 
-    GameNca Build(byte contentType, ulong titleId, params (byte FsType, byte[] Data)[] sections)
+    GameNca Build(byte contentType, ulong titleId, byte[]? rightsId, params (byte FsType, byte[] Data)[] sections)
     {
         var header = new byte[0xC00];
         var body = new MemoryStream();
@@ -61,6 +71,7 @@ public class Content
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(0x208), (ulong)body.Length);
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(0x210), titleId);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x21C), 0x000C1100);
+        rightsId?.CopyTo(header, 0x230);
         using (var aes = Aes.Create())
         {
             aes.Key = KeyAreaKey;

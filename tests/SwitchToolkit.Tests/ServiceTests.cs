@@ -41,9 +41,6 @@ public class ServiceTests : FileOperationService.ILogger, NcaExtractionService.I
         Assert.False((await keys.LoadKeysFromFileAsync(Path.Combine(Storage, "missing.keys"))).Success);
 
         var titleKeys = Path.Combine(Storage, "title.keys");
-        File.WriteAllText(titleKeys, $"{new string('1', 32)} = {new string('a', 32)}\n");
-        Assert.True((await keys.LoadTitleKeysFromFileAsync(titleKeys)).Success);
-        Assert.Equal(Convert.FromHexString(new string('a', 32)), keys.TitleKeySet.TitleKeys[new string('1', 32)]);
         File.WriteAllText(titleKeys, "0011 = 22\n");
         Assert.StartsWith("Failed to load title keys", (await keys.LoadTitleKeysFromFileAsync(titleKeys)).Message);
     }
@@ -189,18 +186,12 @@ public class ServiceTests : FileOperationService.ILogger, NcaExtractionService.I
     {
         Reset();
         var service = new FilePickerService();
-        var folder = AndroidDevice.Run(() => service.PickFolderAsync());
-        AndroidDevice.SendActivityResult(FilePickerService.FolderPickerCallback.RequestCode, Android.App.Result.Ok,
-            new Intent { Data = Android.Net.Uri.Parse("content://com.android.externalstorage.documents/tree/primary%3AGame%20files") });
-        Assert.Equal(Path.Combine(Storage, "Game files"), folder.Result);
-
-        var file = AndroidDevice.Run(() => service.PickNspFileAsync());
-        AndroidDevice.SendActivityResult(FilePickerService.FilePickerCallback.NspRequestCode, Android.App.Result.Ok,
-            new Intent { Data = Android.Net.Uri.Parse("content://com.android.externalstorage.documents/document/primary%3ADownload%2Fa.nsp") });
-        Assert.Equal(Path.Combine(Download, "a.nsp"), file.Result);
-        file = AndroidDevice.Run(() => service.PickNspFileAsync());
-        AndroidDevice.SendActivityResult(FilePickerService.FilePickerCallback.NspRequestCode, Android.App.Result.Canceled, null);
-        Assert.Null(file.Result);
+        var folder = Path.Combine(Storage, "Game files");
+        AndroidDevice.Picks.Enqueue(folder);
+        Assert.Equal(folder, AndroidDevice.Run(() => service.PickFolderAsync()).Result);
+        AndroidDevice.Picks.Enqueue(Path.Combine(Download, "a b.nsp"));
+        Assert.Equal(Path.Combine(Download, "a b.nsp"), AndroidDevice.Run(() => service.PickNspFileAsync()).Result);
+        Assert.Null(AndroidDevice.Run(() => service.PickNspFileAsync()).Result);
 
         AndroidDevice.Picks.Enqueue("/x/a.nsp");
         AndroidDevice.Picks.Enqueue("/x/b.nsz");

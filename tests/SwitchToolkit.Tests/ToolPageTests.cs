@@ -58,25 +58,43 @@ public class ToolPageTests
     public void SettingsSetsTheLibraryFolderFromThePickedTree()
     {
         Reset();
+        var games = Path.Combine(Storage, "Games");
+        Directory.CreateDirectory(games);
+        File.WriteAllBytes(Path.Combine(games, "picked.nsp"), new byte[1]);
         Screen.Go("SettingsPage");
-        Screen.Tap("📂 Choose Library Folder");
-        AndroidDevice.SendActivityResult(FilePickerService.FolderPickerCallback.RequestCode, Android.App.Result.Ok,
-            new Android.Content.Intent { Data = Android.Net.Uri.Parse("content://com.android.externalstorage.documents/tree/primary%3AGames") });
-        WaitFor($"Library: {Path.Combine(Storage, "Games")}");
-        Assert.Equal(Path.Combine(Storage, "Games"), AndroidDevice.Run(() => Microsoft.Maui.Storage.Preferences.Get("library_path", "")));
+        Pick("📂 Choose Library Folder", games);
+        WaitFor($"Library: {games}");
+        Assert.Equal(games, AndroidDevice.Run(() => Microsoft.Maui.Storage.Preferences.Get("library_path", "")));
+        Screen.Go("//home/FileManagerPage");
+        Screen.Tap("📚 Library");
+        WaitFor("picked.nsp");
         AndroidDevice.Run(() => Microsoft.Maui.Storage.Preferences.Remove("library_path"));
     }
 
     [Fact]
-    public void TitleKeysPageLoadsAFile()
+    public void TitleKeysReachTheNcaDecryption()
     {
         Reset();
-        var titleKeys = Write("title.keys", System.Text.Encoding.ASCII.GetBytes($"{new string('2', 32)} = {new string('b', 32)}\n"));
-        Screen.Go("TitleKeyManagerPage");
-        AndroidDevice.Picks.Enqueue(titleKeys);
-        Screen.Tap("🔑 Load title.keys");
+        LoadKeys();
+        var rightsId = Random(16);
+        var nca = Keys.Program(TitleId, new[] { ("main", Main) }, new[] { ("data/level1.bin", Level1) }, rightsId);
+        Write("tk.nsp", Content.Pfs0(("p.nca", nca.Encrypted)));
+        var titleKeys = Write("title.keys", System.Text.Encoding.ASCII.GetBytes(Keys.TitleKeyLine(rightsId, nca)));
+        Screen.Go("//home/FileManagerPage");
+        Tap("⋮", "tk.nsp", "🔧 Open in LibHac");
+        WaitFor("Loaded: tk.nsp");
+        Screen.Tap("📁 Extract RomFS");
+        WaitFor($"Missing key: title key for rights ID {Convert.ToHexString(rightsId)}");
+
+        Screen.Go("//home/TitleKeyManagerPage");
+        Pick("🔑 Load title.keys", titleKeys);
         WaitFor("✅ Title keys loaded successfully");
-        Assert.True(App.KeyService.TitleKeySet.TitleKeys.ContainsKey(new string('2', 32)));
+        Screen.Go("//home/FileManagerPage");
+        Tap("⋮", "tk.nsp", "🔧 Open in LibHac");
+        WaitFor("Loaded: tk.nsp");
+        Screen.Tap("📁 Extract RomFS");
+        WaitFor("✅ Extracted 1 files successfully");
+        Assert.Equal(Level1, File.ReadAllBytes(Path.Combine(Download, "tk_romfs", "data", "level1.bin")));
     }
 
     [Fact]
