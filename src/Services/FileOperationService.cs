@@ -257,7 +257,7 @@ public class FileOperationService
         }
     }
 
-    private string FormatSize(long bytes)
+    internal static string FormatSize(long bytes)
     {
         string[] units = { "B", "KB", "MB", "GB", "TB" };
         double size = bytes;
