@@ -86,12 +86,10 @@ public class ToolPageTests
         Screen.Tap("📁 Extract RomFS");
         WaitFor($"Missing key: title key for rights ID {Convert.ToHexString(rightsId)}");
 
-        Screen.Go("//home/TitleKeyManagerPage");
+        Screen.Go("TitleKeyManagerPage");
         Pick("🔑 Load title.keys", titleKeys);
         WaitFor("✅ Title keys loaded successfully");
-        Screen.Go("//home/FileManagerPage");
-        Tap("⋮", "tk.nsp", "🔧 Open in LibHac");
-        WaitFor("Loaded: tk.nsp");
+        Screen.Back();
         Screen.Tap("📁 Extract RomFS");
         WaitFor("✅ Extracted 1 files successfully");
         Assert.Equal(Level1, File.ReadAllBytes(Path.Combine(Download, "tk_romfs", "data", "level1.bin")));
