@@ -185,8 +185,9 @@ namespace SwitchToolkit.Services
             // Create destination directory
             Directory.CreateDirectory(destPath);
 
-            // Use shared LibHac extension method for directory enumeration
-            foreach (var entry in fs.EnumerateEntries(sourcePath, "*"))
+            // Only the entries directly under sourcePath are listed; subdirectories are handled by
+            // the recursive call below.
+            foreach (var entry in fs.EnumerateEntries(sourcePath, "*", SearchOptions.Default))
             {
                 // Path.Combine uses a backslash on some platforms, but LibHac paths must use
                 // forward slashes. For example, "/" plus "a" gives "/a".
