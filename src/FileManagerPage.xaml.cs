@@ -706,8 +706,9 @@ public partial class FileManagerPage : ContentPage
                 return;
             }
 
-            // Check if target already exists
-            if (File.Exists(newFilePath))
+            // Check if target already exists. On case-insensitive shared storage a name that
+            // differs only in case finds the file itself, which must not be deleted.
+            if (File.Exists(newFilePath) && !string.Equals(newFilePath, filePath, StringComparison.OrdinalIgnoreCase))
             {
                 var overwrite = await DisplayAlert("File Exists", 
                     $"A file with the name '{newFileName}' already exists. Overwrite?", 
