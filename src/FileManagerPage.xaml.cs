@@ -300,9 +300,11 @@ public partial class FileManagerPage : ContentPage
                             // because the loop body only runs when an entry exists.
                             var progress = (extracted * 100) / totalEntries;
                             // This runs on a thread-pool thread, so UI updates are marshalled.
-                            // UpdateStatus marshals again, which is harmless.
+                            // UpdateStatus marshals again, which is harmless. The count is copied
+                            // first, since the loop goes on changing extracted.
+                            var done = extracted;
                             MainThread.BeginInvokeOnMainThread(() =>
-                                UpdateStatus($"⏳ Unzipping: {extracted}/{totalEntries} ({progress}%)"));
+                                UpdateStatus($"⏳ Unzipping: {done}/{totalEntries} ({progress}%)"));
                         }
                     }
                 }
@@ -361,8 +363,9 @@ public partial class FileManagerPage : ContentPage
                     if (extracted % 10 == 0 || extracted == totalFiles)
                     {
                         var progress = (extracted * 100) / totalFiles;
+                        var done = extracted;
                         MainThread.BeginInvokeOnMainThread(() =>
-                            UpdateStatus($"⏳ Unrarring: {extracted}/{totalFiles} ({progress}%)"));
+                            UpdateStatus($"⏳ Unrarring: {done}/{totalFiles} ({progress}%)"));
                     }
                 }
             });

@@ -139,8 +139,7 @@ public class FileOperationService
             {
                 var pfs = new PartitionFileSystem();
                 
-                // A failed initialisation is only logged; OpenFileAsync still reports success for
-                // the file.
+                // A failed initialisation throws, so OpenFileAsync reports the file as unreadable.
                 var result = pfs.Initialize(storage);
                 if (result.IsSuccess())
                 {
@@ -156,7 +155,7 @@ public class FileOperationService
                 }
                 else
                 {
-                    _logger.Log($"  Failed to initialize partition file system");
+                    throw new InvalidDataException("Failed to initialize partition file system");
                 }
             }
         });

@@ -57,7 +57,7 @@ namespace SwitchToolkit.Services
                 }
 
                 // Open RomFS
-                var romfs = nca.OpenFileSystem(NcaSectionType.Data, IntegrityCheckLevel.ErrorOnInvalid);
+                using var romfs = nca.OpenFileSystem(NcaSectionType.Data, IntegrityCheckLevel.ErrorOnInvalid);
                 
                 _logger.Log($"[STEP 2/2] Extracting files...");
                 _progressReporter.UpdateProgress("Extracting RomFS files...");
@@ -100,7 +100,7 @@ namespace SwitchToolkit.Services
                 }
 
                 // Open ExeFS
-                var exefs = nca.OpenFileSystem(NcaSectionType.Code, IntegrityCheckLevel.ErrorOnInvalid);
+                using var exefs = nca.OpenFileSystem(NcaSectionType.Code, IntegrityCheckLevel.ErrorOnInvalid);
                 
                 _logger.Log($"[STEP 2/2] Extracting files...");
                 _progressReporter.UpdateProgress("Extracting ExeFS files...");
@@ -142,7 +142,7 @@ namespace SwitchToolkit.Services
 
                     // ErrorOnInvalid makes a hash mismatch throw while the files are read. Files
                     // already written stay on disk, and the catch reports the failure.
-                    var romfs = nca.OpenFileSystem(NcaSectionType.Data, IntegrityCheckLevel.ErrorOnInvalid);
+                    using var romfs = nca.OpenFileSystem(NcaSectionType.Data, IntegrityCheckLevel.ErrorOnInvalid);
                     int fileCount = await Task.Run(() => ExtractDirectory(romfs, "/", romfsDir));
                     totalExtracted += fileCount;
                     _logger.Log($"  ✓ RomFS: {fileCount} files");
@@ -155,7 +155,7 @@ namespace SwitchToolkit.Services
                     string exefsDir = Path.Combine(baseOutputDir, "exefs");
                     Directory.CreateDirectory(exefsDir);
 
-                    var exefs = nca.OpenFileSystem(NcaSectionType.Code, IntegrityCheckLevel.ErrorOnInvalid);
+                    using var exefs = nca.OpenFileSystem(NcaSectionType.Code, IntegrityCheckLevel.ErrorOnInvalid);
                     // The ExeFS pass runs only after RomFS has finished, so a RomFS failure means
                     // the ExeFS section is never extracted.
                     int fileCount = await Task.Run(() => ExtractDirectory(exefs, "/", exefsDir));

@@ -35,8 +35,8 @@ namespace SwitchToolkit.Services
 
             try
             {
-                // Open PartitionFileSystem
-                var storage = new LibHac.FsSystem.LocalStorage(nspPath, FileAccess.Read);
+                // Open PartitionFileSystem; the file is closed once its entries are read
+                using var storage = new LibHac.FsSystem.LocalStorage(nspPath, FileAccess.Read);
                 var pfs = new LibHac.FsSystem.PartitionFileSystem();
                 var result = pfs.Initialize(storage);
 
@@ -136,6 +136,7 @@ namespace SwitchToolkit.Services
                 }
 
                 Android.Util.Log.Error(TAG, $"Failed to initialize NSP: {result.ToString()}");
+                storage.Dispose();
                 return null;
             }
             catch (Exception ex)
