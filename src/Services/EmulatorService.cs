@@ -7,7 +7,6 @@ using Java.IO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Debug = Android.Util.Log;
 
 namespace SwitchToolkit.Services;
 
@@ -48,13 +47,13 @@ public class EmulatorService
         var installed = new List<EmulatorInfo>();
         var pm = _context.PackageManager;
 
-        Debug.Info("EmulatorService", "Starting emulator detection...");
+        Log.Info("EmulatorService", "Starting emulator detection...");
         
         // Without a PackageManager the result is an empty list, the same as when no known emulator
         // is installed.
         if (pm == null)
         {
-            Debug.Error("EmulatorService", "PackageManager is null!");
+            Log.Error("EmulatorService", "PackageManager is null!");
             return installed;
         }
 
@@ -63,13 +62,13 @@ public class EmulatorService
         {
             try
             {
-                Debug.Debug("EmulatorService", $"Checking for: {emulator.Value} ({emulator.Key})");
+                Log.Debug("EmulatorService", $"Checking for: {emulator.Value} ({emulator.Key})");
                 // A missing package throws NameNotFoundException rather than returning null, and
                 // is treated as not installed.
                 var info = pm.GetPackageInfo(emulator.Key, 0);
                 if (info != null)
                 {
-                    Debug.Info("EmulatorService", $"✓ Found: {emulator.Value} ({emulator.Key})");
+                    Log.Info("EmulatorService", $"✓ Found: {emulator.Value} ({emulator.Key})");
                     installed.Add(new EmulatorInfo
                     {
                         PackageName = emulator.Key,
@@ -80,16 +79,16 @@ public class EmulatorService
             }
             catch (PackageManager.NameNotFoundException)
             {
-                Debug.Debug("EmulatorService", $"✗ Not found: {emulator.Value} ({emulator.Key})");
+                Log.Debug("EmulatorService", $"✗ Not found: {emulator.Value} ({emulator.Key})");
             }
             catch (Exception ex)
             {
                 // Any other failure skips only this package; detection continues with the rest.
-                Debug.Error("EmulatorService", $"Error checking {emulator.Key}: {ex.Message}");
+                Log.Error("EmulatorService", $"Error checking {emulator.Key}: {ex.Message}");
             }
         }
 
-        Debug.Info("EmulatorService", $"Detection complete. Found {installed.Count} known emulators");
+        Log.Info("EmulatorService", $"Detection complete. Found {installed.Count} known emulators");
         return installed;
     }
 
@@ -111,11 +110,11 @@ public class EmulatorService
             
             if (packages == null || packages.Count == 0)
             {
-                Debug.Warn("EmulatorService", "GetInstalledApplications returned null or empty");
+                Log.Warn("EmulatorService", "GetInstalledApplications returned null or empty");
                 return apps;
             }
 
-            Debug.Info("EmulatorService", $"GetInstalledApplications returned {packages.Count} total packages");
+            Log.Info("EmulatorService", $"GetInstalledApplications returned {packages.Count} total packages");
 
             foreach (var package in packages)
             {
@@ -144,17 +143,17 @@ public class EmulatorService
                 catch (Exception ex)
                 {
                     // A failed label lookup drops only this app.
-                    Debug.Debug("EmulatorService", $"Error getting app info for {package.PackageName}: {ex.Message}");
+                    Log.Debug("EmulatorService", $"Error getting app info for {package.PackageName}: {ex.Message}");
                 }
             }
 
             // Sort by name
             apps = apps.OrderBy(a => a.DisplayName).ToList();
-            Debug.Info("EmulatorService", $"Found {apps.Count} user-installed apps (after filtering system apps)");
+            Log.Info("EmulatorService", $"Found {apps.Count} user-installed apps (after filtering system apps)");
         }
         catch (Exception ex)
         {
-            Debug.Error("EmulatorService", $"Error getting installed apps: {ex.Message}\n{ex.StackTrace}");
+            Log.Error("EmulatorService", $"Error getting installed apps: {ex.Message}\n{ex.StackTrace}");
         }
 
         return apps;
@@ -193,7 +192,7 @@ public class EmulatorService
             {
                 // The ACTION_SEND intent is started without its own availability check; if nothing
                 // handles it, StartActivity throws and false is returned.
-                Debug.Info("EmulatorService", $"ACTION_VIEW not available, trying ACTION_SEND");
+                Log.Info("EmulatorService", $"ACTION_VIEW not available, trying ACTION_SEND");
                 
                 // Try ACTION_SEND as alternative
                 intent = new Intent(Intent.ActionSend);
@@ -206,14 +205,14 @@ public class EmulatorService
                 _context.GrantUriPermission(emulatorPackage, contentUri, ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission);
             }
 
-            Debug.Info("EmulatorService", $"Starting activity for {emulatorPackage} with URI: {contentUri}");
+            Log.Info("EmulatorService", $"Starting activity for {emulatorPackage} with URI: {contentUri}");
             // True only means the intent was started, not that the emulator accepted the file.
             _context.StartActivity(intent);
             return true;
         }
         catch (Exception ex)
         {
-            Debug.Error("EmulatorService", $"Failed to launch emulator: {ex.Message}");
+            Log.Error("EmulatorService", $"Failed to launch emulator: {ex.Message}");
             return false;
         }
     }
@@ -241,7 +240,7 @@ public class EmulatorService
         }
         catch (Exception ex)
         {
-            Debug.Error("EmulatorService", $"Failed to launch emulator: {ex.Message}");
+            Log.Error("EmulatorService", $"Failed to launch emulator: {ex.Message}");
             return false;
         }
     }

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using AndroidUri = Android.Net.Uri;
-using Debug = Android.Util.Log;
 
 namespace SwitchToolkit.Services;
 
@@ -217,7 +216,7 @@ public class FilePickerService
             {
                 // Log the raw URI for debugging
                 var uriString = uri.ToString();
-                Debug.Info("FilePickerService", $"GetPathFromUri - Selected URI: {uriString}");
+                Log.Info("FilePickerService", $"GetPathFromUri - Selected URI: {uriString}");
                 
                 // The URI format is like: content://com.android.externalstorage.documents/tree/primary%3AGame%20files
                 // We need to extract "Game files" and the storage type "primary"
@@ -229,20 +228,20 @@ public class FilePickerService
                     // 6 is the length of "/tree/"; LastIndexOf takes the final occurrence.
                     var encodedPath = uriString.Substring(treeIndex + 6);
                     
-                    Debug.Info("FilePickerService", $"GetPathFromUri - Raw tree ID: {encodedPath}");
+                    Log.Info("FilePickerService", $"GetPathFromUri - Raw tree ID: {encodedPath}");
                     
                     // Decode URL-encoded characters
                     var decodedPath = WebUtility.UrlDecode(encodedPath);
                     // WebUtility.UrlDecode also maps "+" to a space, e.g. "primary%3AGame%20files"
                     // → "primary:Game files".
-                    Debug.Info("FilePickerService", $"GetPathFromUri - Decoded tree ID: {decodedPath}");
+                    Log.Info("FilePickerService", $"GetPathFromUri - Decoded tree ID: {decodedPath}");
                     
                     // The format is typically: primary:Folder Name or primary:Android/data/...
                     // Split by colon to get storage type and relative path
                     if (decodedPath.Contains(":"))
                     {
                         var parts = decodedPath.Split(':');
-                        Debug.Info("FilePickerService", $"GetPathFromUri - Split parts: [{string.Join(", ", parts)}]");
+                        Log.Info("FilePickerService", $"GetPathFromUri - Split parts: [{string.Join(", ", parts)}]");
                         
                         if (parts.Length > 1)
                         {
@@ -259,19 +258,19 @@ public class FilePickerService
                             // leaves only the relative path.
                             var fullPath = System.IO.Path.Combine(basePath ?? "", relativePath);
                             
-                            Debug.Info("FilePickerService", $"GetPathFromUri - Storage type: {storageType}");
-                            Debug.Info("FilePickerService", $"GetPathFromUri - Storage path: {basePath}");
-                            Debug.Info("FilePickerService", $"GetPathFromUri - Relative path: {relativePath}");
-                            Debug.Info("FilePickerService", $"GetPathFromUri - Full resolved path: {fullPath}");
+                            Log.Info("FilePickerService", $"GetPathFromUri - Storage type: {storageType}");
+                            Log.Info("FilePickerService", $"GetPathFromUri - Storage path: {basePath}");
+                            Log.Info("FilePickerService", $"GetPathFromUri - Relative path: {relativePath}");
+                            Log.Info("FilePickerService", $"GetPathFromUri - Full resolved path: {fullPath}");
                             
                             // Verify the path exists
                             if (System.IO.Directory.Exists(fullPath))
                             {
-                                Debug.Info("FilePickerService", $"GetPathFromUri - Path verified, exists!");
+                                Log.Info("FilePickerService", $"GetPathFromUri - Path verified, exists!");
                             }
                             else
                             {
-                                Debug.Warn("FilePickerService", $"GetPathFromUri - Path does NOT exist!");
+                                Log.Warn("FilePickerService", $"GetPathFromUri - Path does NOT exist!");
                             }
                             
                             return fullPath;
@@ -284,7 +283,7 @@ public class FilePickerService
             }
             catch (Exception ex)
             {
-                Debug.Error("FilePickerService", $"Path conversion error: {ex.Message}");
+                Log.Error("FilePickerService", $"Path conversion error: {ex.Message}");
                 // On error the raw URI string is returned, which is not a filesystem path.
                 return uri.ToString();
             }
@@ -300,7 +299,7 @@ public class FilePickerService
         try
         {
             var uriString = uri.ToString();
-            Debug.Info("FilePickerService", "Converting URI: " + uriString);
+            Log.Info("FilePickerService", "Converting URI: " + uriString);
             
             if (uriString.StartsWith("content://"))
             {
@@ -310,7 +309,7 @@ public class FilePickerService
                     {
                         // Throws for URIs that are not document URIs; the catch returns null.
                         var documentId = DocumentsContract.GetDocumentId(uri);
-                        Debug.Info("FilePickerService", "Document ID: " + documentId);
+                        Log.Info("FilePickerService", "Document ID: " + documentId);
                         
                         if (documentId != null && documentId.Contains(":"))
                         {
@@ -326,7 +325,7 @@ public class FilePickerService
                                 var path = System.IO.Path.Combine(
                                     Android.OS.Environment.ExternalStorageDirectory?.AbsolutePath ?? "/storage/emulated/0",
                                     relativePath);
-                                Debug.Info("FilePickerService", "Resolved path: " + path);
+                                Log.Info("FilePickerService", "Resolved path: " + path);
                                 return path;
                             }
                             else
@@ -338,7 +337,7 @@ public class FilePickerService
                                 // null.
                                 if (System.IO.File.Exists(sdCardPath))
                                 {
-                                    Debug.Info("FilePickerService", "Resolved path: " + sdCardPath);
+                                    Log.Info("FilePickerService", "Resolved path: " + sdCardPath);
                                     return sdCardPath;
                                 }
                             }
@@ -356,7 +355,7 @@ public class FilePickerService
         }
         catch (Exception ex)
         {
-            Debug.Error("FilePickerService", "Error converting URI: " + ex.Message);
+            Log.Error("FilePickerService", "Error converting URI: " + ex.Message);
             return null;
         }
     }
