@@ -55,7 +55,7 @@ namespace SwitchToolkit
                     LogOutput($"Base NSP selected: {Path.GetFileName(result.FullPath)}");
 
                     // Auto-generate default output filename
-                    string baseNameNoPath = Path.GetFileNameWithoutExtension(Path.GetFileName(result.FullPath));
+                    string baseNameNoPath = Path.GetFileNameWithoutExtension(result.FullPath);
                     OutputFileNameEntry.Text = $"{baseNameNoPath}_merged.nsp";
 
                     UpdateMergeButtonState();
@@ -89,7 +89,7 @@ namespace SwitchToolkit
                     LogOutput($"Update NSP selected: {Path.GetFileName(result.FullPath)}");
 
                     // Update output filename to match update's version if possible
-                    string updateNameNoPath = Path.GetFileNameWithoutExtension(Path.GetFileName(result.FullPath));
+                    string updateNameNoPath = Path.GetFileNameWithoutExtension(result.FullPath);
                     // Takes the first "[v<digits>]" tag from the update name, e.g. "Game [v65536]"
                     // gives "65536".
                     var versionMatch = System.Text.RegularExpressions.Regex.Match(updateNameNoPath, @"\[v(\d+)\]");
@@ -98,7 +98,7 @@ namespace SwitchToolkit
                     if (versionMatch.Success && !string.IsNullOrEmpty(_baseFilePath))
                     {
                         // Extract base name from base file and update version from update file
-                        string baseName = Path.GetFileNameWithoutExtension(Path.GetFileName(_baseFilePath));
+                        string baseName = Path.GetFileNameWithoutExtension(_baseFilePath);
                         string updateVersion = versionMatch.Groups[1].Value;
 
                         // Replace version in base name with update's version
@@ -282,14 +282,8 @@ namespace SwitchToolkit
             LogOutput($"Output: {outputFileName}");
             LogOutput("=================================");
 
-            // Create logging delegate
-            Action<string> log = (message) =>
-            {
-                LogOutput(message);
-            };
-
             // Perform merge in background
-            var nspMergeService = new NspMergeService(log);
+            var nspMergeService = new NspMergeService(LogOutput);
             // The merge runs off the UI thread, and LogOutput is called from inside it, which is
             // why LogOutput marshals its label update to the main thread.
             var mergeResult = await Task.Run(() =>

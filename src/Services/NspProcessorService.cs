@@ -50,7 +50,7 @@ namespace SwitchToolkit.Services
                     
                     if (result.IsFailure())
                     {
-                        throw new InvalidOperationException($"Failed to initialize NSP: {result.ToString()}");
+                        throw new InvalidOperationException($"Failed to initialize NSP: {result}");
                     }
                     
                     // Process Sha256 PFS
@@ -88,7 +88,7 @@ namespace SwitchToolkit.Services
                 
                 fileRef.Get.GetSize(out long fileSize).ThrowIfFailure();
                 
-                var fileName = entry.Name.ToString();
+                var fileName = entry.Name;
                 nspInfo.Files.Add(new NspFileInfo
                 {
                     Name = fileName,
@@ -135,7 +135,7 @@ namespace SwitchToolkit.Services
                     return sha256Pfs;
                 }
 
-                Android.Util.Log.Error(TAG, $"Failed to initialize NSP: {result.ToString()}");
+                Android.Util.Log.Error(TAG, $"Failed to initialize NSP: {result}");
                 storage.Dispose();
                 return null;
             }
@@ -161,7 +161,7 @@ namespace SwitchToolkit.Services
 
                 foreach (var entry in fs.EnumerateEntries())
                 {
-                    files.Add(entry.Name.ToString());
+                    files.Add(entry.Name);
                 }
             }
             catch (Exception ex)
