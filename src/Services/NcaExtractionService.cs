@@ -64,7 +64,7 @@ namespace SwitchToolkit.Services
 
                 int fileCount = 0;
                 
-                // Extract all files recursively using shared extension method
+                // Extract all files recursively
                 await Task.Run(() =>
                 {
                     // fileCount is written on the pool thread and read only after the await, so
@@ -107,7 +107,7 @@ namespace SwitchToolkit.Services
 
                 int fileCount = 0;
                 
-                // Extract all files recursively using shared extension method
+                // Extract all files recursively
                 await Task.Run(() =>
                 {
                     fileCount = ExtractDirectory(exefs, "/", outputDir);

@@ -292,7 +292,7 @@ namespace SwitchToolkit.Services
                 outputStream.Write(header, 0, 16);
                 
                 // Write file entries with correct RELATIVE offsets
-                // Offset should be where the file's data is REL ATIVE to data start
+                // Offset should be where the file's data is RELATIVE to data start
                 long currentDataOffset = 0; // relative offset from data start
                 foreach (var (filename, filepath) in files.OrderBy(x => x.Key))
                 {
