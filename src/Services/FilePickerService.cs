@@ -30,7 +30,7 @@ public class FilePickerService
             intent.SetType("*/*");
             intent.AddFlags(ActivityFlags.GrantReadUriPermission);
             
-            var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity as Activity;
+            var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
             if (activity == null)
             {
                 Android.Util.Log.Error("FilePickerService", "Current activity is null");
@@ -141,7 +141,7 @@ public class FilePickerService
                            ActivityFlags.GrantWriteUriPermission | 
                            ActivityFlags.GrantPersistableUriPermission);
             
-            var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity as Activity;
+            var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
             if (activity == null)
             {
                 Android.Util.Log.Error("FilePickerService", "Current activity is null");
@@ -181,7 +181,7 @@ public class FilePickerService
                 if (resultCode == (int)Result.Ok && data?.Data != null)
                 {
                     // Take persistable URI permission (important for Android 11+)
-                    var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity as Activity;
+                    var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
                     // Without a current activity the path is still returned, just without a
                     // persisted grant.
                     if (activity != null)
