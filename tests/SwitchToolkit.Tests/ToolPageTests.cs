@@ -35,11 +35,9 @@ public class ToolPageTests
         Keys.WriteProdKeys(good);
         var bad = Write("bad.keys", "header_key = xyz\n"u8.ToArray());
         Screen.Go("SettingsPage");
-        AndroidDevice.Picks.Enqueue(bad);
-        Screen.Tap("🔑 Load prod.keys");
+        Pick("🔑 Load prod.keys", bad);
         WaitFor("❌ Failed to load keys");
-        AndroidDevice.Picks.Enqueue(good);
-        Screen.Tap("🔑 Load prod.keys");
+        Pick("🔑 Load prod.keys", good);
         WaitFor("✅ Keys loaded successfully");
 
         var other = new Content();
@@ -102,8 +100,7 @@ public class ToolPageTests
         LoadKeys();
         var nca = Write("program.nca", Program.Encrypted);
         Screen.Go("NcaFsExtractorPage");
-        AndroidDevice.Picks.Enqueue(nca);
-        Screen.Tap("📁 Select NCA File");
+        Pick("📁 Select NCA File", nca);
         WaitFor("Loaded: program.nca");
         Screen.Tap("📦 Extract All Sections");
         WaitFor("✅ Extracted 4 files successfully");
